@@ -1,0 +1,50 @@
+using System.Diagnostics;
+using System.IO;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Tests
+{
+    public class ComputerIdTests
+    {
+        private const string Key = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion";
+
+        private static string Tool(string script)
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, "#!/bin/sh\n" + script + "\n");
+            Process.Start("chmod", "+x " + file).WaitForExit();
+
+            return file;
+        }
+
+        [Fact]
+        public void KeyReportedByTheToolIsTakenWithPrefixS()
+        {
+            Assert.Equal("SX", WMITest.Program.GetComputerID(Tool("echo 'Hardware Key ID: X'")));
+            Assert.StartsWith("H", WMITest.Program.GetComputerID(Tool("echo 'Hardware Key ID: X:Y'")));
+        }
+
+        [Fact]
+        public void FailingToolFallsBackToTheStoredRegistryValue()
+        {
+            string tool = Tool("exit 1");
+            object stored = Registry.GetValue(Key, "GUID", null);
+
+            try
+            {
+                Assert.Equal(WMITest.Program.GetComputerID(tool), WMITest.Program.GetComputerID(tool));
+
+                Registry.SetValue(Key, "GUID", new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 });
+                Assert.Equal("HAEBAGBAFAYDQQ", WMITest.Program.GetComputerID(tool));
+            }
+            finally
+            {
+                if (stored != null)
+                {
+                    Registry.SetValue(Key, "GUID", stored);
+                }
+            }
+        }
+    }
+}
