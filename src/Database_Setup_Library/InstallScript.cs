@@ -238,9 +238,9 @@ namespace Database_Setup_Library
             myIni = myIni.Replace("\n[client]\n#", "\n[client]\n");
             myIni = myIni.Replace("\n[mysqld]\n#", "\n[mysqld]\n");
 
-            // The replacement drops the trailing newline the pattern matched, so the next line
-            // becomes "port=N" followed directly by the following line's text.
-            myIni = Regex.Replace(myIni, @"\nport=\d+\n", "\nport=" + port);
+            // The replacement keeps the trailing newline the pattern matched, so each "port=" line
+            // stays a line of its own.
+            myIni = Regex.Replace(myIni, @"\nport=\d+\n", "\nport=" + port + "\n");
 
             File.WriteAllText(appDirectory + @"\my.ini", myIni);
 
