@@ -111,5 +111,59 @@ namespace Tests
 
             Assert.True(InstallScript.IsPortAvailable(3306));
         }
+    
+        [Fact]
+        public void TakenPortIsReplacedByTheOneChosenInTheDialog()
+        {
+            TcpListener taken = new TcpListener(IPAddress.Loopback, 3306);
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            taken.Start();
+
+            try
+            {
+                Run(host => host.AfterInstall(), "OK", port);
+            }
+            finally
+            {
+                taken.Stop();
+            }
+
+            Assert.Equal(2, File.ReadAllText(Path.Combine(folder, "my.ini")).Split('\n').Count(line => line == "port=" + port));
+            Assert.Equal("1", Query("SELECT value FROM settings WHERE setting = 'hardlock'", port));
+        }
+
+        [Fact]
+        public void CancelInThePortDialogEndsSetupBeforeMyIniIsWritten()
+        {
+            string template = File.ReadAllText(Path.Combine(folder, "my.ini"));
+            TcpListener taken = new TcpListener(IPAddress.Loopback, 3306);
+            taken.Start();
+
+            try
+            {
+                InstallException ex = Assert.Throws<InstallException>(() => Run(host => host.AfterInstall(), "Cancel"));
+                Assert.Equal("Installation cancelled.", ex.Message);
+            }
+            finally
+            {
+                taken.Stop();
+            }
+
+            Assert.Equal(template, File.ReadAllText(Path.Combine(folder, "my.ini")));
+        }
+
+        [Fact]
+        public void ReinstallAnsweredNoKeepsTheExistingDatabase()
+        {
+            Run(host => host.AfterInstall());
+            Query("UPDATE settings SET value = 'kept' WHERE setting = 'hardlock_data'");
+
+            Run(host => host.AfterInstall(), "No");
+
+            Assert.Equal("kept", Query("SELECT value FROM settings WHERE setting = 'hardlock_data'"));
+        }
     }
 }
