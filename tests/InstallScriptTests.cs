@@ -111,7 +111,7 @@ namespace Tests
 
             Assert.True(InstallScript.IsPortAvailable(3306));
         }
-    
+
         [Fact]
         public void TakenPortIsReplacedByTheOneChosenInTheDialog()
         {
