@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using Xunit;
 
@@ -23,6 +24,11 @@ namespace Tests
         {
             Assert.Equal("SX", WMITest.Program.GetComputerID(Tool("echo 'Hardware Key ID: X'")));
             Assert.StartsWith("H", WMITest.Program.GetComputerID(Tool("echo 'Hardware Key ID: X:Y'")));
+
+            // More output than a pipe holds before the key.
+            Task<string> longOutput = Task.Run(() => WMITest.Program.GetComputerID(Tool("yes | head -n 50000; echo 'Hardware Key ID: X'")));
+            Assert.True(longOutput.Wait(30000));
+            Assert.Equal("SX", longOutput.Result);
         }
 
         [Fact]

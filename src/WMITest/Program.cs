@@ -29,6 +29,9 @@ namespace WMITest
                 return output;
             }
 
+            // Read before waiting: a tool that fills the pipe would otherwise never exit.
+            String text = process.StandardOutput.ReadToEnd();
+
             process.WaitForExit();
 
             if (process.ExitCode != 0)
@@ -36,7 +39,7 @@ namespace WMITest
                 return output;
             }
 
-            String[] lines = process.StandardOutput.ReadToEnd().Split(new string[] { Environment.NewLine }, System.StringSplitOptions.None);
+            String[] lines = text.Split(new string[] { Environment.NewLine }, System.StringSplitOptions.None);
 
             foreach (String str in lines)
             {
