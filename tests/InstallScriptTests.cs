@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Configuration.Install;
 using System.Diagnostics;
 using System.IO;
@@ -59,12 +60,14 @@ namespace Tests
         }
 
         /// <summary>
-        /// Runs the step and answers each window that it opens by pressing the named button, after
-        /// putting the given port into the port dialog. A timer on this thread ticks inside the
-        /// modal loops.
+        /// Runs the step and answers each window that it opens by pressing the named button (or its
+        /// only one), after putting the given port into the port dialog. A timer on this thread
+        /// ticks inside the modal loops. Returns how many windows were answered.
         /// </summary>
-        private void Run(Action<Host> step, string button = "OK", int port = 0)
+        private int Run(Action<Host> step, string button = "OK", int port = 0)
         {
+            HashSet<Form> answered = new HashSet<Form>();
+
             using (Timer timer = new Timer { Interval = 500 })
             {
                 timer.Tick += (sender, e) =>
@@ -76,13 +79,17 @@ namespace Tests
                             dialog.SetPort(port);
                         }
 
-                        form.Controls.OfType<Button>().First(b => b.Text == button).PerformClick();
+                        Button[] buttons = form.Controls.OfType<Button>().ToArray();
+                        (buttons.FirstOrDefault(b => b.Text == button) ?? buttons.Single()).PerformClick();
+                        answered.Add(form);
                     }
                 };
                 timer.Start();
 
                 step(new Host(folder));
             }
+
+            return answered.Count;
         }
 
         private static string Query(string sql, int port = 3306)
@@ -98,6 +105,14 @@ namespace Tests
             Assert.Equal("1", Query("SELECT value FROM settings WHERE setting = 'hardlock'"));
             Assert.Matches("^H[A-Z2-7]{13}$", Query("SELECT value FROM settings WHERE setting = 'hardlock_data'"));
             Assert.Equal("10", Query("SELECT COUNT(*) FROM public_holidays WHERE YEAR(datum) IN (YEAR(NOW()), YEAR(NOW()) + 1)"));
+        }
+
+        [Fact]
+        public void ServerThatNeverStartsEndsSetupWithAnError()
+        {
+            File.AppendAllText(Path.Combine(folder, "my.ini"), "no-such-option=1\n");
+
+            Assert.Throws<InstallException>(() => Run(host => host.AfterInstall()));
         }
 
         [Fact]
@@ -121,6 +136,8 @@ namespace Tests
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
             taken.Start();
+            string ini = Path.Combine(folder, "my.ini");
+            File.WriteAllText(ini, File.ReadAllText(ini).Replace("\n", "\r\n"));
 
             try
             {
@@ -131,7 +148,7 @@ namespace Tests
                 taken.Stop();
             }
 
-            Assert.Equal(2, File.ReadAllText(Path.Combine(folder, "my.ini")).Split('\n').Count(line => line == "port=" + port));
+            Assert.Equal(2, File.ReadAllText(ini).Split('\n').Count(line => line == "port=" + port));
             Assert.Equal("1", Query("SELECT value FROM settings WHERE setting = 'hardlock'", port));
         }
 
@@ -161,8 +178,8 @@ namespace Tests
             Run(host => host.AfterInstall());
             Query("UPDATE settings SET value = 'kept' WHERE setting = 'hardlock_data'");
 
-            Run(host => host.AfterInstall(), "No");
-
+            // The question, then the firewall's message: the port is opened all the same.
+            Assert.Equal(2, Run(host => host.AfterInstall(), "No"));
             Assert.Equal("kept", Query("SELECT value FROM settings WHERE setting = 'hardlock_data'"));
         }
     }

@@ -222,7 +222,7 @@ namespace Database_Setup_Library
                 }
             }
 
-            string myIni = File.ReadAllText(appDirectory + @"\my.ini");
+            string myIni = File.ReadAllText(appDirectory + @"\my.ini").Replace("\r\n", "\n");
             myIni = myIni.Replace("[MYSQLAPPDIR]", appDirectory + @"\mysql");
             myIni = myIni.Replace("[MYSQLDATADIR]", appDirectory + @"\mysql\data\");
             // The placeholder gets 3306 here. The regex below then puts the chosen port on each
@@ -256,7 +256,7 @@ namespace Database_Setup_Library
             string mysqlString = String.Format("server=localhost;userid=root;port={0};pooling=false;Convert Zero Datetime=True;Allow Zero Datetime=True;Connect Timeout=45;Connection Reset=true;Default Command Timeout=900;Max pool size=100;Allow User Variables=True;charset=utf8;Sslmode=none", port);
 
             // Makes up to 10 attempts, 2 s apart. Each failure is written to the event log and the
-            // whole sequence is retried.
+            // whole sequence is retried; the last one ends setup with an InstallException.
             for (int i = 0; i < 10; ++i)
             {
                 try
@@ -268,11 +268,12 @@ namespace Database_Setup_Library
                     try
                     {
                         // Succeeds only if the database already exists. In that case the user is
-                        // asked once whether to overwrite. Saying No ends setup, and the existing
-                        // data is kept.
+                        // asked once whether to overwrite; a retry after Yes overwrites without
+                        // asking. Saying No opens the port and ends setup, and the existing data is
+                        // kept.
                         connection.ChangeDatabase("time_attendance");
 
-                        if (check && MessageBox.Show("Found existing database, are you sure you want to overwrite it?", "", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
+                        if (!check || MessageBox.Show("Found existing database, are you sure you want to overwrite it?", "", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                         {
                             check = false;
 
@@ -280,6 +281,7 @@ namespace Database_Setup_Library
                         }
                         else
                         {
+                            Open(port, "Time & Attendance MySQL Server");
                             return;
                         }
                     }
@@ -344,6 +346,10 @@ namespace Database_Setup_Library
                 catch (Exception ex)
                 {
                     EventLog.WriteEntry("Time and Attendance Setup", "Attempt " + i + ": " + ex.Message, EventLogEntryType.Warning);
+                    if (i == 9)
+                    {
+                        throw new InstallException(ex.Message, ex);
+                    }
                     Thread.Sleep(2000);
                     continue;
                 }
