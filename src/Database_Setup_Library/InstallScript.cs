@@ -193,11 +193,11 @@ namespace Database_Setup_Library
             // Deletes leftover server log files from an earlier run. A locked file is skipped.
             foreach (string file in new string[] { ".err", ".log" })
             {
-                if (File.Exists(dataDirectory + file))
+                foreach (string log in Directory.Exists(dataDirectory) ? Directory.GetFiles(dataDirectory, "*" + file) : new string[0])
                 {
                     try
                     {
-                        File.Delete(dataDirectory + file);
+                        File.Delete(log);
                     }
                     catch { }
                 }
@@ -281,6 +281,7 @@ namespace Database_Setup_Library
                         }
                         else
                         {
+                            connection.Close();
                             Open(port, "Time & Attendance MySQL Server");
                             return;
                         }
@@ -289,6 +290,7 @@ namespace Database_Setup_Library
                     {
                         // Reached when the database is missing: the root connection is replaced
                         // with a new, unopened one. The schema script opens it as needed.
+                        connection.Close();
                         connection = new MySqlConnection(mysqlString);
                     }
 
@@ -342,6 +344,7 @@ namespace Database_Setup_Library
                     // Opening the firewall is the last step, so it runs only once the database
                     // work has succeeded.
                     Open(port, "Time & Attendance MySQL Server");
+                    connection.Close();
                 }
                 catch (Exception ex)
                 {
