@@ -191,9 +191,9 @@ namespace Database_Setup_Library
             string dataDirectory = appDirectory + @"\mysql\data\";
 
             // Deletes leftover server log files from an earlier run. A locked file is skipped.
-            foreach (string file in new string[] { ".err", ".log" })
+            foreach (string extension in new string[] { ".err", ".log" })
             {
-                foreach (string log in Directory.Exists(dataDirectory) ? Directory.GetFiles(dataDirectory, "*" + file) : new string[0])
+                foreach (string log in Directory.Exists(dataDirectory) ? Directory.GetFiles(dataDirectory, "*" + extension) : new string[0])
                 {
                     try
                     {
