@@ -6,7 +6,7 @@ namespace Time_and_Attendance_System.Classes
     public static class DateUtils
     {
         /// <summary>
-        /// Each entry is built from GetHoliday(month filter, divisor, holiday month, year, nth
+        /// Each entry is built from GetHoliday(start year, divisor, holiday month, year, nth
         /// weekday, day of week, day). Weekday 0 means a fixed date. For example, 4 with Thursday
         /// in November gives the fourth Thursday.
         /// </summary>
@@ -24,14 +24,14 @@ namespace Time_and_Attendance_System.Classes
         }
 
         /// <summary>
-        /// When month and divisor are both set, the holiday applies only in years where (year -
-        /// month) is a multiple of divisor. Otherwise null is returned.
+        /// When startYear and divisor are both set, the holiday applies only in years where (year -
+        /// startYear) is a multiple of divisor. Otherwise null is returned.
         /// </summary>
-        private static DateTime? GetHoliday(int? month, int? divisor, int holidayMonth, int year, int weekday, DayOfWeek dayOfWeek, int dayOfMonth)
+        private static DateTime? GetHoliday(int? startYear, int? divisor, int holidayMonth, int year, int weekday, DayOfWeek dayOfWeek, int dayOfMonth)
         {
-            if (month.HasValue && divisor.HasValue)
+            if (startYear.HasValue && divisor.HasValue)
             {
-                if ((year - month.Value) % divisor.Value != 0)
+                if ((year - startYear.Value) % divisor.Value != 0)
                 {
                     return null;
                 }
