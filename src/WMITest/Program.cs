@@ -13,7 +13,6 @@ namespace WMITest
         /// </summary>
         private static String RunCommand(string file)
         {
-            string output = null;
             ProcessStartInfo start = new ProcessStartInfo();
 
             start.FileName = file;
@@ -26,7 +25,7 @@ namespace WMITest
 
             if (process == null)
             {
-                return output;
+                return null;
             }
 
             // Read before waiting: a tool that fills the pipe would otherwise never exit.
@@ -36,7 +35,7 @@ namespace WMITest
 
             if (process.ExitCode != 0)
             {
-                return output;
+                return null;
             }
 
             String[] lines = text.Split(new string[] { Environment.NewLine }, System.StringSplitOptions.None);
@@ -58,7 +57,7 @@ namespace WMITest
                 return split[1].Trim();
             }
 
-            return output;
+            return null;
         }
 
         /// <summary>
